@@ -1,0 +1,24 @@
+using System;
+using System.IO;
+using System.Text;
+using System.Windows.Forms;
+using System.Runtime.CompilerServices;
+
+namespace GarroVik {
+	public class Tracer0 {
+		/// <summary>
+		/// Synchronized lets only one thread at a time open and append to the log file.
+		/// </summary>
+		[MethodImplAttribute (MethodImplOptions.Synchronized)]
+		public static void Msg(string msg) {
+			try {
+				// The log sits beside the executable with ".log" appended to its name.
+				StreamWriter sw=new StreamWriter(Application.ExecutablePath+".log", true, Encoding.UTF8);
+				string s=string.Format("{0}:{1}", DateTime.Now.ToString("s"), msg);
+				sw.WriteLine(s);
+				sw.Close();
+			}catch(Exception ) {
+			}
+		}
+	}
+}
