@@ -9,8 +9,10 @@ using Xunit;
 
 public class ExecutorTests
 {
-    [Fact]
-    public void ExecutorRegistersPingsAndUnregistersWithTheManager()
+    [Theory]
+    [InlineData("1")]
+    [InlineData("0")]
+    public void ExecutorRegistersPingsAndUnregistersWithTheManager(string useLog)
     {
         using (Services services = new Services())
         {
@@ -18,6 +20,7 @@ public class ExecutorTests
             string library = Path.Combine(services.Dir, "library");
             Directory.CreateDirectory(library);
             File.WriteAllText(Path.Combine(library, "calc.dll"), "new");
+            services.Set("use_log", useLog);
             services.Set("wait_ping", "1");
             services.Set("keywords", "pi");
             services.Set("library_path", library);
@@ -26,13 +29,24 @@ public class ExecutorTests
             services.StartManager(managerPort);
 
             Process executor = services.StartService("GarroVik.exe", "");
-            Services.WaitFor(() => services.ManagerSaid("pingMachine") && File.Exists(services.Log)
-                && File.ReadAllText(services.Log).Contains("Library changed : an update has to be done."));
+            // The second ping comes after the first one's library check.
+            Services.WaitFor(() => services.ManagerSaid("pingMachine") >= 2);
             services.StopService(executor, "GarroVik.exe");
 
-            Services.WaitFor(() => services.ManagerSaid("removeMachine " + Environment.MachineName));
-            Assert.True(services.ManagerSaid("addMachine " + Environment.MachineName + " " + Environment.ProcessorCount + " pi"));
-            Assert.True(services.ManagerSaid("pingMachine " + Environment.MachineName + " " + Environment.ProcessorCount + " pi"));
+            Services.WaitFor(() => services.ManagerSaid("removeMachine " + Environment.MachineName) == 1);
+            string machine = Environment.MachineName + " " + Environment.ProcessorCount + " pi";
+            Assert.Equal(1, services.ManagerSaid("addMachine " + machine));
+            Assert.Equal(services.ManagerSaid("pingMachine"), services.ManagerSaid("pingMachine " + machine));
+            if (useLog == "1")
+            {
+                string log = File.ReadAllText(services.Log);
+                Assert.Contains("RemoteConfiguration loaded", log);
+                Assert.Contains("Library changed : an update has to be done.", log);
+            }
+            else
+            {
+                Assert.False(File.Exists(services.Log));
+            }
         }
     }
 

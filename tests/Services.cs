@@ -1,6 +1,7 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
@@ -56,14 +57,15 @@ class Services : IDisposable
         manager = Run("mono", Path.Combine(Dir, "GarrodexManager.exe") + " " + port);
         manager.OutputDataReceived += (sender, e) => { lock (ManagerOutput) ManagerOutput.AppendLine(e.Data); };
         manager.BeginOutputReadLine();
-        WaitFor(() => ManagerSaid("listening"));
+        WaitFor(() => ManagerSaid("Manager listening") == 1);
     }
 
-    public bool ManagerSaid(string text)
+    // Counts the manager's lines that start with the text.
+    public int ManagerSaid(string text)
     {
         lock (ManagerOutput)
         {
-            return ManagerOutput.ToString().Contains(text);
+            return ManagerOutput.ToString().Split('\n').Count(line => line.StartsWith(text));
         }
     }
 

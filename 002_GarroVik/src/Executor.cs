@@ -200,6 +200,7 @@ namespace GarroVik
                         nbtries++;
                     }
                 }
+                Tracer.use_log = use_log;
                 if (nbtries >= 5)
                 {
                     Tracer.Msg("nbtries>=5");
@@ -287,14 +288,13 @@ namespace GarroVik
                     }
                     Exception current_error = null;
                     string sOldMess = "";
-                    // Set once here and never updated in the loop.
+                    // Refreshed after each successful ping.
                     long nLastPing = DateTime.Now.Ticks;
                     while (true)
                     {
                         Thread.Sleep(wait_ping * 1000);
                         // 10 h × 3600 s × 10,000,000 ticks per second = 360,000,000,000 ticks.
-                        // Because nLastPing is never refreshed, the process kills itself on the
-                        // first check after 10 hours of running.
+                        // The process ends once no ping has succeeded for 10 hours.
                         if (DateTime.Now.Ticks - nLastPing > 10 * 60 * 60 * 1000L * 10000)
                         {
                             Process.GetCurrentProcess().Kill();
@@ -310,6 +310,7 @@ namespace GarroVik
                             try
                             {
                                 LastPing = oManager.pingMachine(MachineNames[0], m_nbProcs, m_keywords);
+                                nLastPing = DateTime.Now.Ticks;
                                 // The library check runs on the first ping and on every later ping
                                 // that returns a value greater than OldPing.
                                 if (OldPing == 0 || LastPing > OldPing)

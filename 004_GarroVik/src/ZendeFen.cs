@@ -76,6 +76,10 @@ namespace GarroVik {
 				}catch(Exception ex) {
 					Tracer0.Msg(ex.Message);
 				}
+				Tracer0.use_log=use_log;
+				if(bRestartForUpdate) {
+					updateLibrary();
+				}
 
 				System.ServiceProcess.ServiceController sc0=new System.ServiceProcess.ServiceController("GarroVik");
 				while(true) {
