@@ -14,7 +14,7 @@ class Services : IDisposable
 {
     public static readonly string Bin = AppDomain.CurrentDomain.BaseDirectory;
     public readonly string Dir = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName());
-    public readonly StringBuilder ManagerOutput = new StringBuilder();
+    readonly StringBuilder managerOutput = new StringBuilder();
     Process manager;
 
     public Services()
@@ -55,7 +55,7 @@ class Services : IDisposable
     public void StartManager(int port)
     {
         manager = Run("mono", Path.Combine(Dir, "GarrodexManager.exe") + " " + port);
-        manager.OutputDataReceived += (sender, e) => { lock (ManagerOutput) ManagerOutput.AppendLine(e.Data); };
+        manager.OutputDataReceived += (sender, e) => { lock (managerOutput) managerOutput.AppendLine(e.Data); };
         manager.BeginOutputReadLine();
         WaitFor(() => ManagerSaid("Manager listening") == 1);
     }
@@ -63,9 +63,9 @@ class Services : IDisposable
     // Counts the manager's lines that start with the text.
     public int ManagerSaid(string text)
     {
-        lock (ManagerOutput)
+        lock (managerOutput)
         {
-            return ManagerOutput.ToString().Split('\n').Count(line => line.StartsWith(text));
+            return managerOutput.ToString().Split('\n').Count(line => line.StartsWith(text));
         }
     }
 
