@@ -24,6 +24,8 @@ class Services : IDisposable
         {
             File.Copy(file, Path.Combine(Dir, Path.GetFileName(file)));
         }
+        // A log that the README's service commands left in bin/ is not this run's.
+        File.Delete(Log);
     }
 
     public string Config { get { return Path.Combine(Dir, "GarroVik.exe.config"); } }
