@@ -66,7 +66,7 @@ namespace GarroVik
                         for (int idx = 0; idx < ipAddress.Length; idx++)
                         {
                             ret = ipAddress[idx].ToString();
-                            if (ret == "127.0.0.1")
+                            if (ret == "127.0.0.1" || ipAddress[idx].AddressFamily != AddressFamily.InterNetwork)
                             {
                                 ret = "";
                             }
@@ -112,7 +112,7 @@ namespace GarroVik
                 // The config file is retried up to 5 times, 60 seconds apart. The loop is left
                 // with break on a successful read, so nbtries only reaches 5 when every attempt
                 // failed.
-                while (LogFile == "" && nbtries < 5)
+                while (nbtries < 5)
                 {
                     try
                     {
@@ -243,7 +243,7 @@ namespace GarroVik
                         Thread.Sleep(30000);
                     }
                 }
-                if (nbtries >= 20)
+                if (MachineNames.Count == 0)
                 {
                     Tracer.Msg("Can't get machine name or IP");
                 }
@@ -321,17 +321,20 @@ namespace GarroVik
                                         // The updater is only restarted when it is already
                                         // running. It restarts with the "update" argument. A
                                         // stopped updater is left as it is.
-                                        ServiceController ZendeFen = new ServiceController("ZendeFen");
-                                        if (ZendeFen.Status.Equals(ServiceControllerStatus.Running))
+                                        using (ServiceController ZendeFen = new ServiceController("ZendeFen"))
                                         {
-                                            ZendeFen.Stop();
-                                            // Start throws if it is called before the service has
-                                            // fully stopped, so the code waits for the Stopped
-                                            // status first.
-                                            ZendeFen.WaitForStatus(ServiceControllerStatus.Stopped);
-                                            ZendeFen.Start(new string[] { "update" });
+                                            if (ZendeFen.Status.Equals(ServiceControllerStatus.Running))
+                                            {
+                                                ZendeFen.Stop();
+                                                // Start throws if it is called before the service has
+                                                // fully stopped, so the code waits for the Stopped
+                                                // status first.
+                                                ZendeFen.WaitForStatus(ServiceControllerStatus.Stopped);
+                                                ZendeFen.Start(new string[] { "update" });
+                                            }
                                         }
                                     }
+                                    OldPing = LastPing;
                                 }
                                 else
                                 {

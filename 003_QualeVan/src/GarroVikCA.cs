@@ -278,11 +278,10 @@ namespace QualeVan
 				{
 					nodeTcpServer.Attributes["port"].Value = editExecutorPort.Text;
 				}
-				if (nodeManager!=null)
+				if (nodeManager!=null && startManager!="")
 				{
 					// Rebuilds the URL from the saved scheme prefix and path suffix around the
-					// edited host and port. If the URL did not parse at load, both parts stay
-					// empty and only "host:port" is written.
+					// edited host and port. A URL that did not parse at load is left as it is.
 					nodeManager.Attributes["url"].Value = startManager+editManagerName.Text+":"+editManagerPort.Text+endManager;
 				}
 				// Saving comes before the service starts so both services read the new settings.
@@ -291,16 +290,22 @@ namespace QualeVan
 				{
 					// The worker starts before the updater. If the first Start throws, the second
 					// is skipped because both share one try block.
-					ServiceController pr = new ServiceController("GarroVik");
-					pr.Start();	
-					pr = new ServiceController("ZendeFen");
-					pr.Start();	
+					using (ServiceController pr = new ServiceController("GarroVik"))
+					{
+						pr.Start();	
+					}
+					using (ServiceController pr = new ServiceController("ZendeFen"))
+					{
+						pr.Start();	
+					}
 				}
 			}
 			catch (Exception e1)
 			{
+				MessageBox.Show(e1.Message, Text);
 			}
-			// The dialog closes whether or not saving or starting succeeded.
+			// The dialog closes whether or not saving or starting succeeded, after showing why
+			// either failed.
 			Close();
 		}
 
@@ -401,9 +406,10 @@ namespace QualeVan
 			}
 			catch (Exception e1)
 			{
-				// A failed load leaves docXml null. btnOk_Click's catch then absorbs the failed
-				// save, so nothing is written and the services are not started.
+				// A failed load leaves docXml null. btnOk_Click's save then fails and shows its
+				// error, so nothing is written and the services are not started.
 				docXml = null;
+				MessageBox.Show(e1.Message, Text);
 			}
 		}
 

@@ -51,7 +51,9 @@ namespace GarroVik {
 						}
 					}
 				}
-			} catch(Exception ) { }
+			} catch(Exception ex) {
+				Tracer0.Msg(ex.Message);
+			}
 		}
 		void UpdateLibraryThread() {
 			try {
