@@ -1,5 +1,4 @@
 using System;
-using Tracer = GarroVik.Tracer0;
 using System.ComponentModel;
 using System.Collections.Specialized;
 using System.Diagnostics;

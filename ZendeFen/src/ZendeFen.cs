@@ -43,7 +43,7 @@ namespace GarroVik {
 							}
 						}
 						if(bcopy) {
-							Tracer0.Msg("Copying "+fi.Name+" from library");
+							Tracer.Msg("Copying "+fi.Name+" from library");
 							File.Copy(fi.FullName, pathto, true);
 							// Stamping the copy with the source's write time makes the next
 							// comparison equal, so an unchanged file is not copied again.
@@ -52,7 +52,7 @@ namespace GarroVik {
 					}
 				}
 			} catch(Exception ex) {
-				Tracer0.Msg(ex.Message);
+				Tracer.Msg(ex.Message);
 			}
 		}
 		void UpdateLibraryThread() {
@@ -76,9 +76,9 @@ namespace GarroVik {
 						library_path=nodes[0].Attributes["value"].Value;
 					}
 				}catch(Exception ex) {
-					Tracer0.Msg(ex.Message);
+					Tracer.Msg(ex.Message);
 				}
-				Tracer0.use_log=use_log;
+				Tracer.use_log=use_log;
 				if(bRestartForUpdate) {
 					updateLibrary();
 				}
@@ -90,11 +90,11 @@ namespace GarroVik {
 						Thread.Sleep(400000);
 						sc0.Refresh();
 					}catch(Exception ex) {
-						Tracer0.Msg(ex.Message);
+						Tracer.Msg(ex.Message);
 					}
 				}
 			} catch(Exception ex) {
-				Tracer0.Msg(ex.Message);
+				Tracer.Msg(ex.Message);
 			}
 		}
 		// The main entry point for the process

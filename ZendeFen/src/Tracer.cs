@@ -5,7 +5,7 @@ using System.Windows.Forms;
 using System.Runtime.CompilerServices;
 
 namespace GarroVik {
-	public class Tracer0 {
+	public class Tracer {
 		/// <summary>
 		/// A service clears it when its config turns use_log off, and Msg then writes nothing.
 		/// </summary>
