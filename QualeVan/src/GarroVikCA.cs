@@ -19,7 +19,7 @@ namespace QualeVan
 		private System.Windows.Forms.TextBox editExecutorPort;
 		private System.Windows.Forms.TextBox editUpdateDirectory;
 		private System.Windows.Forms.Label labManagerPort;
-		private System.Windows.Forms.Label labExecutorName;
+		private System.Windows.Forms.Label labExecutorPort;
 		private System.Windows.Forms.Label labUpdateDirectory;
 		private System.Windows.Forms.Button btnBrowse;
 		private System.Windows.Forms.FolderBrowserDialog openDirectory;
@@ -80,7 +80,7 @@ namespace QualeVan
 			this.editExecutorPort = new System.Windows.Forms.TextBox();
 			this.editUpdateDirectory = new System.Windows.Forms.TextBox();
 			this.labManagerPort = new System.Windows.Forms.Label();
-			this.labExecutorName = new System.Windows.Forms.Label();
+			this.labExecutorPort = new System.Windows.Forms.Label();
 			this.labUpdateDirectory = new System.Windows.Forms.Label();
 			this.btnBrowse = new System.Windows.Forms.Button();
 			this.openDirectory = new System.Windows.Forms.FolderBrowserDialog();
@@ -170,14 +170,14 @@ namespace QualeVan
 			this.labManagerPort.Text = "Manager port";
 			this.labManagerPort.TextAlign = System.Drawing.ContentAlignment.MiddleRight;
 			// 
-			// labExecutorName
+			// labExecutorPort
 			// 
-			this.labExecutorName.Location = new System.Drawing.Point(16, 56);
-			this.labExecutorName.Name = "labExecutorName";
-			this.labExecutorName.Size = new System.Drawing.Size(80, 16);
-			this.labExecutorName.TabIndex = 10;
-			this.labExecutorName.Text = "Executor port";
-			this.labExecutorName.TextAlign = System.Drawing.ContentAlignment.MiddleRight;
+			this.labExecutorPort.Location = new System.Drawing.Point(16, 56);
+			this.labExecutorPort.Name = "labExecutorPort";
+			this.labExecutorPort.Size = new System.Drawing.Size(80, 16);
+			this.labExecutorPort.TabIndex = 10;
+			this.labExecutorPort.Text = "Executor port";
+			this.labExecutorPort.TextAlign = System.Drawing.ContentAlignment.MiddleRight;
 			// 
 			// labUpdateDirectory
 			// 
@@ -209,7 +209,7 @@ namespace QualeVan
 			this.ControlBox = false;
 			this.Controls.Add(this.btnBrowse);
 			this.Controls.Add(this.labUpdateDirectory);
-			this.Controls.Add(this.labExecutorName);
+			this.Controls.Add(this.labExecutorPort);
 			this.Controls.Add(this.labManagerPort);
 			this.Controls.Add(this.editUpdateDirectory);
 			this.Controls.Add(this.editExecutorPort);
