@@ -56,9 +56,7 @@ namespace GarroVik
                 if (use_ip)
                 {
                     // ok : pour chaque carte
-                    string strHostName = "";
-                    strHostName = Dns.GetHostName();
-                    IPHostEntry iphostentry = Dns.GetHostEntry(strHostName);
+                    IPHostEntry iphostentry = Dns.GetHostEntry(Dns.GetHostName());
                     IPAddress[] ipAddress = iphostentry.AddressList;
                     if (ipAddress.Length > 0)
                     {
@@ -399,7 +397,6 @@ namespace GarroVik
                 {
                     string main_path = Path.GetDirectoryName(Application.ExecutablePath);
                     DirectoryInfo libraryDir = new DirectoryInfo(library_path);
-                    DirectoryInfo mainDir = new DirectoryInfo(main_path);
                     foreach (FileInfo libFile in libraryDir.GetFiles())
                     {
                         string mainFile = main_path + "\\" + libFile.Name;

@@ -28,7 +28,6 @@ namespace GarroVik {
 				if(library_path!="" && Directory.Exists(library_path)) {
 					string dirto=Path.GetDirectoryName(Application.ExecutablePath);
 					DirectoryInfo dirfrom=new DirectoryInfo(library_path);
-					DirectoryInfo dirto2=new DirectoryInfo(dirto);
 					foreach(FileInfo fi in dirfrom.GetFiles()) {
 						bool bcopy=false;
 						string pathto=dirto+"\\"+fi.Name;
