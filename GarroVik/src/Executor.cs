@@ -102,7 +102,7 @@ namespace GarroVik
         {
             try
             {
-                string s = "";
+                string configFile = "";
                 string exe_env_proc_priority = "NORMAL";
                 LogFile = "";
                 int nbtries = 0;
@@ -118,14 +118,14 @@ namespace GarroVik
                             Thread.Sleep(60000);
                         }
                         LogFile = Path.GetDirectoryName(Application.ExecutablePath) + "\\GarroVik.log";
-                        s = Application.ExecutablePath + ".config";
-                        if (File.Exists(s) == true)
+                        configFile = Application.ExecutablePath + ".config";
+                        if (File.Exists(configFile) == true)
                         {
                             XmlDocument doc = new XmlDocument();
                             // A null resolver stops XmlDocument from fetching external entities or
                             // DTDs while loading the config.
                             doc.XmlResolver = null;
-                            doc.Load(s);
+                            doc.Load(configFile);
                             System.Xml.XmlNode root;
                             XmlNodeList l;
                             root = doc.DocumentElement;
@@ -247,10 +247,10 @@ namespace GarroVik
                 bool remoteConfLoaded = false;
                 try
                 {
-                    // s still holds the config path from the read loop. The same file supplies
+                    // configFile still holds the path from the read loop. The same file supplies
                     // both the appSettings and the remoting client configuration, which
                     // GarrodexManagerObj relies on.
-                    RemotingConfiguration.Configure(s, false);
+                    RemotingConfiguration.Configure(configFile, false);
                     remoteConfLoaded = true;
                 }
                 catch (Exception e)

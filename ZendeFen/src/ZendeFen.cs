@@ -82,12 +82,12 @@ namespace GarroVik {
 					updateLibrary();
 				}
 
-				System.ServiceProcess.ServiceController sc0=new System.ServiceProcess.ServiceController("GarroVik");
+				System.ServiceProcess.ServiceController garroVik=new System.ServiceProcess.ServiceController("GarroVik");
 				while(true) {
 					try {
 						// 400000 ms is about 6.7 minutes between checks.
 						Thread.Sleep(400000);
-						sc0.Refresh();
+						garroVik.Refresh();
 					}catch(Exception ex) {
 						Tracer.Msg(ex.Message);
 					}
