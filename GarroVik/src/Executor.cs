@@ -55,7 +55,7 @@ namespace GarroVik
                 string ret = "";
                 if (use_ip)
                 {
-                    // ok : pour chaque carte
+                    // For each network card
                     IPHostEntry iphostentry = Dns.GetHostEntry(Dns.GetHostName());
                     IPAddress[] ipAddress = iphostentry.AddressList;
                     if (ipAddress.Length > 0)

@@ -19,7 +19,7 @@ namespace GarroVik
     private System.ComponentModel.Container components = null;
 
     /// <summary>
-    /// Contructor of the class.
+    /// Constructor of the class.
     /// </summary>
     public ProjectInstaller()
     {

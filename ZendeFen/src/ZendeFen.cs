@@ -21,7 +21,7 @@ namespace GarroVik {
 			InitializeComponent();
 		}
 
-		// Обновляет библиотеку
+		// Updates the library
 		void updateLibrary() {
 			try {
 				// An empty path means no library is configured, and nothing is copied.
