@@ -25,7 +25,6 @@ namespace GarroVik
         private GarrodexGrid.GarrodexManagerObj oManager = null;
         private bool use_ip = false;
         StringCollection MachineNames = new StringCollection();
-        string LogFile = "";
         /// <summary>
         /// Reported to the manager together with the keywords on every addMachine and pingMachine
         /// call.
@@ -104,7 +103,6 @@ namespace GarroVik
             {
                 string configFile = "";
                 string exe_env_proc_priority = "NORMAL";
-                LogFile = "";
                 int nbtries = 0;
                 // The config file is retried up to 5 times, 60 seconds apart. The loop is left
                 // with break on a successful read, so nbtries only reaches 5 when every attempt
@@ -117,7 +115,6 @@ namespace GarroVik
                         {
                             Thread.Sleep(60000);
                         }
-                        LogFile = Path.GetDirectoryName(Application.ExecutablePath) + "\\GarroVik.log";
                         configFile = Application.ExecutablePath + ".config";
                         if (File.Exists(configFile) == true)
                         {
