@@ -318,7 +318,7 @@ namespace QualeVan
 				{
 					editUpdateDirectory.Text = openDirectory.SelectedPath;
 				}
-				catch (Exception e1)
+				catch (Exception)
 				{
 				}
 			}
