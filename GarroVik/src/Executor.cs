@@ -328,12 +328,8 @@ namespace GarroVik
                                             }
                                         }
                                     }
-                                    OldPing = LastPing;
                                 }
-                                else
-                                {
-                                    OldPing = LastPing;
-                                }
+                                OldPing = LastPing;
                             }
                             catch (Exception ex1)
                             {
